@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Zalvotra;
+
+public partial class MainWindow : Window {
+    
+}
