@@ -43,10 +43,18 @@ public class FirmwareUploadHelper : IArduinoUploaderLogger, IProgress<double>
         var ThreadFirmware = new Thread(() =>
         {
             Logger.WriteLine_Red("[FIRMWARE UPLOAD] START uploading firmware");
-            uploader.UploadSketch();
-            // Done is reported as true whenever UploadSketch returns. If it throws, neither this
-            // call nor the stop log runs.
-            callback_onDone?.Invoke(true);
+            // Done is reported as true when UploadSketch returns and as false when it throws.
+            bool success = true;
+            try
+            {
+                uploader.UploadSketch();
+            }
+            catch (Exception)
+            {
+                // The uploader has already given the failure to Error.
+                success = false;
+            }
+            callback_onDone?.Invoke(success);
             Logger.WriteLine_Red("[FIRMWARE UPLOAD] STOP uploading firmware");
         });
 

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -458,7 +459,7 @@ namespace Zalvotra
             // locale comma.
             this.FindControl<TextBlock>("txt_software_version").Text = "Version : " + _SOFTWARE_VERSION.ToString().Replace(",", ".");
 
-            string software_base_url = "https://software-api.example/software/win-x64/";
+            string software_base_url = ApiUrl() + "/software/win-x64/";
             string json_url = software_base_url + "version.json";
             Logger.WriteLine("json url : " + json_url, false);
             Dictionary<string, string> latest_version = null;
@@ -467,11 +468,10 @@ namespace Zalvotra
             {
                 return ;
             }
-            Logger.WriteLine("[MAIN WINDOWS] json version content : " + latest_version["version"], false);
-
             bool is_update_needed = false;
             if (latest_version != null && latest_version.ContainsKey("version"))
             {
+                Logger.WriteLine("[MAIN WINDOWS] json version content : " + latest_version["version"], false);
                 // An update is offered only when the local version is strictly lower, for example
                 // 0.1 against 0.2.
                 is_update_needed = FirmwareUploadHelper.IsVersionLessThan(_SOFTWARE_VERSION, latest_version["version"]);
@@ -501,6 +501,15 @@ namespace Zalvotra
                 {
                 }
             );
+        }
+
+
+        /// <summary>
+        /// The software and firmware server: ZALVOTRA_API_URL, else today's address.
+        /// </summary>
+        public static string ApiUrl()
+        {
+            return Environment.GetEnvironmentVariable("ZALVOTRA_API_URL") ?? "https://software-api.example";
         }
 
 

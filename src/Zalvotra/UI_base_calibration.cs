@@ -349,7 +349,7 @@ public class UI_base_calibration {
     /// error takes precedence over check: a red circle never gets a check mark. Icons draw around
     /// centre 15 of a 30-unit canvas.
     /// </summary>
-    public void SetCalibrationLoader_1(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_1(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader1 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_base_calibration_step_1");
@@ -360,7 +360,7 @@ public class UI_base_calibration {
         }
     }
 
-    public void SetCalibrationLoader_2(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_2(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader2 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_base_calibration_step_2");
@@ -371,7 +371,7 @@ public class UI_base_calibration {
         }
     }
 
-    public void SetCalibrationLoader_3(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_3(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader3 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_base_calibration_step_3");

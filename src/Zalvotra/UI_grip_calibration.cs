@@ -201,7 +201,7 @@ public class UI_grip_calibration {
     /// <summary>
     /// error takes precedence over check: a red circle never gets a check mark.
     /// </summary>
-    public void SetCalibrationLoader_1(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_1(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader1 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_grip_calibration_step_1");
@@ -212,7 +212,7 @@ public class UI_grip_calibration {
         }
     }
 
-    public void SetCalibrationLoader_2(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_2(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader2 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_grip_calibration_step_2");
@@ -223,7 +223,7 @@ public class UI_grip_calibration {
         }
     }
 
-    public void SetCalibrationLoader_3(float progression_01, bool check, bool error)
+    public void SetCalibrationLoader_3(float progression_01, bool check = false, bool error = false)
     {
         // Canvas
         Canvas loader3 = MainWindow.Instance().FindControl<Canvas>("canvas_icon_grip_calibration_step_3");

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Zalvotra;
-
-public partial class MainWindow : Window {
-    
-}
