@@ -34,28 +34,25 @@ public class MainWindowTests
     {
         using var server = new TestServer();
         server.Add("/software/win-x64/version.json", "{\"version\": \"0.2\", \"filename\": \"setup-0.2.exe\"}");
-        // A browser opener that writes down what it was asked to open
-        string bin = Directory.CreateTempSubdirectory("zalvotra-bin").FullName;
-        string opened = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$@\" > " + opened + "\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
-        string path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            using var window = new AppWindow(server.Url);
+        using var xdg_open = new RecordingProgram("xdg-open");
+        using var window = new AppWindow(server.Url);
 
-            Assert.True(window.Shown("popup_main_menu"));
-            Assert.Equal("New update found !", window.Text("Text_Title_main_popup"));
-            window.Click("button_ok_main_popup");
-            Assert.False(window.Shown("popup_main_menu"));
-            AppWindow.WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
-            Assert.Equal(server.Url + "/software/win-x64/setup-0.2.exe", File.ReadAllText(opened).Trim());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        Assert.True(window.Shown("popup_main_menu"));
+        Assert.Equal("New update found !", window.Text("Text_Title_main_popup"));
+        window.Click("button_ok_main_popup");
+        Assert.False(window.Shown("popup_main_menu"));
+        Assert.Equal(server.Url + "/software/win-x64/setup-0.2.exe", xdg_open.Arguments());
+    }
+
+    [AvaloniaFact]
+    public void WindowsCalibration_StartsTheGameControllersPanel()
+    {
+        using var joy_cpl = new RecordingProgram("joy.cpl");
+        using var window = new AppWindow(NO_SERVER);
+
+        window.Click("button_windows_calibration");
+
+        Assert.Equal("", joy_cpl.Arguments());
     }
 
     [AvaloniaTheory]

@@ -147,6 +147,36 @@ public sealed class BaseDevice : IDisposable
 }
 
 /// <summary>
+/// A program put first on PATH for one test, that writes down the arguments it is started with.
+/// </summary>
+public sealed class RecordingProgram : IDisposable
+{
+    private readonly string _path = Environment.GetEnvironmentVariable("PATH");
+    private readonly string _started;
+
+    public RecordingProgram(string name)
+    {
+        string bin = Directory.CreateTempSubdirectory("zalvotra-bin").FullName;
+        _started = Path.Combine(bin, "started");
+        string program = Path.Combine(bin, name);
+        File.WriteAllText(program, "#!/bin/sh\necho \"$@\" > " + _started + "\n");
+        File.SetUnixFileMode(program, (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
+    }
+
+    /// <summary>
+    /// Waits until it has been started, and gives its arguments.
+    /// </summary>
+    public string Arguments()
+    {
+        AppWindow.WaitFor(() => File.Exists(_started) && File.ReadAllText(_started).Length > 0);
+        return File.ReadAllText(_started).Trim();
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("PATH", _path);
+}
+
+/// <summary>
 /// A local web server that answers the paths it is given, 404 elsewhere.
 /// </summary>
 public sealed class TestServer : IDisposable
