@@ -44,8 +44,8 @@ public class HttpHelper
     }
     /// <summary>
     /// Downloads a zip asynchronously and hands the firmware.hex bytes to callback_onDone. A
-    /// network or HTTP error passes an empty array to onDone. onError fires when the archive lacks
-    /// firmware.hex or the request cannot start.
+    /// network or HTTP error passes an empty array to onDone. onError fires when the payload is not
+    /// a zip, the archive lacks firmware.hex or the request cannot start.
     /// </summary>
     public static void DownloadFirmware(string url,
         Action<float> callback_onProgress,
@@ -61,16 +61,21 @@ public class HttpHelper
 
         client.DownloadProgressChanged += (object sender, DownloadProgressChangedEventArgs e) =>
         {
-            // Gives a ratio from 0 to 1. For example, 512 of 2048 bytes reports 0.25.
+            // Gives a ratio from 0 to 1. For example, 512 of 2048 bytes reports 0.25. Without a
+            // content length (total -1) no ratio is reported.
             float progression = float.Parse(e.BytesReceived.ToString());
             float total = float.Parse(e.TotalBytesToReceive.ToString());
 
-            callback_onProgress?.Invoke(progression / total);
+            if (total > 0)
+            {
+                callback_onProgress?.Invoke(progression / total);
+            }
         };
 
 
         client.DownloadDataCompleted += (object sender, DownloadDataCompletedEventArgs e) =>
         {
+            client.Dispose();
             if (e.Error != null)
             {
                 string res = e.Error.Message;
@@ -78,14 +83,29 @@ public class HttpHelper
                 {
                     // For an HTTP error reply, the server's response body is logged instead of the
                     // exception message.
-                    res = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
+                    using (errorResponse)
+                    using (StreamReader reader = new StreamReader(errorResponse.GetResponseStream()))
+                    {
+                        res = reader.ReadToEnd();
+                    }
                 }
                 Logger.WriteLine("[DownloadFirmware] download : " + res);
                 callback_onDone?.Invoke(new byte[0]);
             }
             else
             {
-                unZip(e.Result, out string[] files_names, out byte[][] files_data);
+                string[] files_names;
+                byte[][] files_data;
+                try
+                {
+                    unZip(e.Result, out files_names, out files_data);
+                }
+                catch (Exception ex)
+                {
+                    callback_onError?.Invoke();
+                    Logger.WriteLine("[DownloadFirmware] unzip : " + ex.Message);
+                    return;
+                }
 
                 byte[] _firmware = new byte[0];
 

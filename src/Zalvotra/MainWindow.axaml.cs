@@ -155,18 +155,18 @@ namespace Zalvotra
             }
             else if (button_name == "button_configure_grip")
             {
-                List<USB_device> unselected_base_list = GetUnselectedDevice("combo_base");
-                for (int i = 0; i < unselected_base_list.Count; i++)
-                {
-                    ((USB_device_base)unselected_base_list[i]).Destroy();
-                }
-
                 var selected_device_base = (USB_device_base)GetSelectedDevice("combo_base");
                 // Grip calibration needs both a selected base and a grip reported through that
                 // base's serial link; otherwise nothing changes on screen.
                 if (selected_device_base == null || !selected_device_base.Serial_isGripConnectedToTheBase())
                 {
                     return;
+                }
+
+                List<USB_device> unselected_base_list = GetUnselectedDevice("combo_base");
+                for (int i = 0; i < unselected_base_list.Count; i++)
+                {
+                    ((USB_device_base)unselected_base_list[i]).Destroy();
                 }
 
                 // The grip object is built on top of the base, so both are destroyed together in

@@ -33,7 +33,7 @@ namespace Zalvotra
             return _instance;
         }
 
-        private int BAUDRATE = 11500;
+        private int BAUDRATE = 115200;
         private int TIMEOUT_MS = 1000;
 
         private string[] END_RESPONSE = new string[] { "\n" };

@@ -123,9 +123,9 @@ public class UI_base_calibration {
 
         // Dimensions fixes:
         left = MathF.Max(left, 0 - 5);
-        left = MathF.Min(left, 200);
+        left = MathF.Min(left, 200 - 5);
         top = MathF.Max(top, 0 - 5);
-        top = MathF.Min(top, 200);
+        top = MathF.Min(top, 200 - 5);
 
         // Apply position
         var circle = MainWindow.Instance().FindControl<Ellipse>("circle_real_time_joystick_position");
@@ -210,12 +210,13 @@ public class UI_base_calibration {
         MainWindow.Instance().FindControl<Panel>("loader_base").Opacity = 1;
 
 
+        // Check si thread current est déja en marche
+        if (_thread_infinite_loader != null) {
+            _thread_infinite_loader_run = false;
+            _thread_infinite_loader.Join();
+        }
+
         if (infinite_loader) {
-            // Check si thread current est déja en marche
-            if (_thread_infinite_loader != null) {
-                _thread_infinite_loader_run = false;
-                _thread_infinite_loader.Join();
-            }
             _thread_infinite_loader_run = true;
             _thread_infinite_loader = new Thread(() => {
                 Logger.WriteLine_Red("[UI BASE] START infinite loading");

@@ -95,9 +95,9 @@ public class UI_grip_calibration {
 
         // Dimensions fixes:
         left = MathF.Max(left, 0 - 5);
-        left = MathF.Min(left, 200);
+        left = MathF.Min(left, 200 - 5);
         top = MathF.Max(top, 0 - 5);
-        top = MathF.Min(top, 200);
+        top = MathF.Min(top, 200 - 5);
 
         // Apply position
         var circle = MainWindow.Instance().FindControl<Ellipse>("circle_real_time_gripStick_position");

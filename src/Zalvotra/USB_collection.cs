@@ -15,6 +15,7 @@ namespace Zalvotra {
 
 
         private List<USB_device> _devices;
+        private object _devices_locker = new object();
 
 
         private System.Threading.Thread _thread_devices_changed;
@@ -50,8 +51,10 @@ namespace Zalvotra {
                 }
             }
 
-            _devices.Clear();
-            _devices = discovered_devices;
+            lock (_devices_locker) {
+                _devices.Clear();
+                _devices = discovered_devices;
+            }
         }
 
 
@@ -92,9 +95,11 @@ namespace Zalvotra {
             }
             
             
-            foreach(USB_device device in _devices) {
-                if(device.GetType() == typeof(USB_device_base)) {
-                    result.Add(device);
+            lock (_devices_locker) {
+                foreach(USB_device device in _devices) {
+                    if(device.GetType() == typeof(USB_device_base)) {
+                        result.Add(device);
+                    }
                 }
             }
 
@@ -118,8 +123,8 @@ namespace Zalvotra {
             }
 
             _thread_devices_changed_run = true;
-            // The thread body reads and replaces _devices with no lock, so Get_bases and the other
-            // readers can see either the old or the new list.
+            // The thread body replaces _devices under _devices_locker, so Get_bases sees either the
+            // old or the new list, never one being cleared.
             _thread_devices_changed = new System.Threading.Thread(() => {
                 Logger.WriteLine_Red("[USB COLLLECTION] START on_device_changed");
                 Logger.WriteLine("[USB COLLLECTION] START Thread on device changed");
@@ -243,10 +248,10 @@ namespace Zalvotra {
                                                 }
 
                                                 for (int i = 0; i < coms.Count; i++) {
-                                                    // Substring match: a shorter port name is also found
-                                                    // inside a longer one, so one FriendlyName can yield
-                                                    // more than one device.
-                                                    if (((string)utility).Contains(coms[i])) {
+                                                    // The port name stands in parentheses at the end of
+                                                    // the FriendlyName, e.g. "USB Serial Device (COM3)",
+                                                    // so COM1 does not match COM10.
+                                                    if (((string)utility).Contains("(" + coms[i] + ")")) {
                                                         string comPort = coms[i];
                                                         // The key name of the VID/PID folder becomes the
                                                         // device id, so all instances under the same VID/PID

@@ -69,10 +69,10 @@ public class USB_device_grip : USB_device
         }
 
         // define new thread
+        _thread_updatingUI_run = true;
         _thread_updatingUI = new Thread(() =>
         {
             Logger.WriteLine_Red("[GRIP] START update UI");
-            _thread_updatingUI_run = true;
             // As a background thread it does not keep the process alive on exit.
             Thread.CurrentThread.IsBackground = true;
             // 8 ms gives roughly 125 posts a second. InvokeAsync is not awaited, so the loop never
@@ -122,6 +122,9 @@ public class USB_device_grip : USB_device
             _thread_calibration.Join();
         }
 
+        // The flag is set before the thread starts, so a Destroy that comes first ends both
+        // phases.
+        _thread_calibration_run = true;
         _thread_calibration = new Thread(() =>
         {
             Logger.WriteLine_Red("[GRIP] START calibration");
@@ -133,10 +136,6 @@ public class USB_device_grip : USB_device
                 _UI.InitCalibrationLoaders_123();
                 _UI.SetCalibrationLoader_1(0.0f);
             });
-
-            // The flag is set only after the loaders are posted. Destroy clears it to end both
-            // phases.
-            _thread_calibration_run = true;
 
             // chrono 
             Stopwatch timer = new Stopwatch();

@@ -1,4 +1,7 @@
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Xunit;
@@ -59,5 +62,21 @@ public class CalibrationTests
         Assert.True(window.Shown("Container_main"));
         Assert.False(window.Shown("Container_calibrationGrip"));
         Assert.Single(window.Get<ComboBox>("combo_base").Items);
+    }
+
+    [AvaloniaFact]
+    public void GripCalibration_LeftAtOnce_StopsItsThreads()
+    {
+        using var window = new AppWindow(NO_SERVER);
+        var grip = new USB_device_grip(new USB_device_base(Path.Combine(TestApp.Temp, "no-port"), "VID_2341&PID_8037"));
+        // Destroy must not wait for ever: after 5 s its wait is interrupted, and the test fails
+        var ui_thread = Thread.CurrentThread;
+        using var stopped = new ManualResetEventSlim();
+        Task.Run(() => { if (!stopped.Wait(5000)) ui_thread.Interrupt(); });
+
+        grip.StartUpdatingUIRealTime();
+        window.Click("Button_calibrationGrip_startCalibration");
+        grip.Destroy();
+        stopped.Set();
     }
 }

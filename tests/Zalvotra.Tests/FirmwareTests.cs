@@ -82,6 +82,11 @@ public class FirmwareTests
 
         AppWindow.WaitFor(() => combo.Items.Count == 1);
         window.Click("button_configure_base");
+        server.Files["/firmware/firmware-1.1.zip"] = Encoding.UTF8.GetBytes(IntelHex(FIRMWARE));
+        Assert.Equal("The firmware update failed.", CheckUpdate(window));
+
+        AppWindow.WaitFor(() => combo.Items.Count == 1);
+        window.Click("button_configure_base");
         server.Files["/firmware/firmware-1.1.zip"] = Zip("firmware.hex", IntelHex(FIRMWARE));
         Assert.Equal("The firmware has been updated.", CheckUpdate(window));
         Assert.False(window.Shown("loader_base"));

@@ -110,10 +110,17 @@ public class MainWindowTests
         }
 
         using var device = new BaseDevice();
-        AppWindow.WaitFor(() => window.Get<ComboBox>("combo_base").Items.Count == 1);
+        using var other = new BaseDevice();
+        var combo = window.Get<ComboBox>("combo_base");
+        AppWindow.WaitFor(() => combo.Items.Count == 2);
+        combo.SelectedItem = combo.Items.First(item => item.ToString() == "[" + device.Path + "]");
         window.Click("button_configure_grip");
 
         Assert.True(window.Shown("Container_main"));
         Assert.False(window.Shown("Container_calibrationGrip"));
+        // The other base is still watched for its grip
+        combo.SelectedItem = combo.Items.First(item => item.ToString() == "[" + other.Path + "]");
+        other.Send("grip on");
+        AppWindow.WaitFor(() => window.Shown("usb_on_grip"));
     }
 }
