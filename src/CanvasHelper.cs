@@ -43,11 +43,11 @@ public class CanvasHelper
         Polygon poly;
         // With replace, only the first Polygon on the canvas is reused. Any other polygons stay as
         // they are.
-        Polygon[] _loader = canvas.Children.OfType<Polygon>().ToArray();
+        Polygon[] existing_polygons = canvas.Children.OfType<Polygon>().ToArray();
 
-        if( _loader.Length > 0 & replace)
+        if( existing_polygons.Length > 0 & replace)
         {
-            poly = _loader[0];
+            poly = existing_polygons[0];
         }
         else
         {
@@ -59,7 +59,7 @@ public class CanvasHelper
         poly.Points = pts;
 
         // A reused polygon is already a child of the canvas, so it is not added a second time.
-        if ( _loader.Length == 0 || replace == false)
+        if ( existing_polygons.Length == 0 || replace == false)
         {
             canvas.Children.Add(poly);
         }
@@ -73,11 +73,11 @@ public class CanvasHelper
     {
 
         Path arc;
-        Path[] _loader = canvas.Children.OfType<Path>().ToArray();
+        Path[] existing_paths = canvas.Children.OfType<Path>().ToArray();
 
-        if (_loader.Length > 0 & replace)
+        if (existing_paths.Length > 0 & replace)
         {
-            arc = _loader[0];
+            arc = existing_paths[0];
         }
         else
         {
@@ -114,7 +114,7 @@ public class CanvasHelper
         arc.StrokeThickness = 1;
         arc.Stroke = Color;
 
-        if (_loader.Length == 0 || replace == false)
+        if (existing_paths.Length == 0 || replace == false)
         {
             canvas.Children.Add(arc);
         }
@@ -181,11 +181,11 @@ public class CanvasHelper
 
 
         Polyline check;
-        Polyline[] _loader = canvas.Children.OfType<Polyline>().ToArray();
+        Polyline[] existing_polylines = canvas.Children.OfType<Polyline>().ToArray();
 
-        if (_loader.Length > 0 & replace)
+        if (existing_polylines.Length > 0 & replace)
         {
-            check = _loader[0];
+            check = existing_polylines[0];
         }
         else
         {
@@ -197,7 +197,7 @@ public class CanvasHelper
         check.Points = pts;
         check.StrokeLineCap= PenLineCap.Round;
 
-        if (_loader.Length == 0 || replace == false)
+        if (existing_polylines.Length == 0 || replace == false)
         {
             canvas.Children.Add(check);
         }

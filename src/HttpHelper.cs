@@ -57,7 +57,7 @@ public class HttpHelper
         Stopwatch time = new Stopwatch();
         time.Start();
         WebClient client = new WebClient();
-        Uri url2 = new Uri(url);
+        Uri uri = new Uri(url);
 
         client.DownloadProgressChanged += (object sender, DownloadProgressChangedEventArgs e) =>
         {
@@ -130,7 +130,7 @@ public class HttpHelper
 
         try
         {
-            client.DownloadDataAsync(url2);
+            client.DownloadDataAsync(uri);
 
         }
         catch (Exception ex)
@@ -154,16 +154,16 @@ public class HttpHelper
         {
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
-                using (Stream fstream2 = entry.Open()) // Open da file
+                using (Stream entry_stream = entry.Open()) // Open da file
                 {
                     names.Add(entry.FullName);
 
-                    using (BinaryReader r = new BinaryReader(fstream2))
+                    using (BinaryReader r = new BinaryReader(entry_stream))
                     {
                         MemoryStream ms = new MemoryStream();
                         byte[] b = new byte[4096];
                         int read;
-                        while ((read = fstream2.Read(b, 0, b.Length)) != 0)
+                        while ((read = entry_stream.Read(b, 0, b.Length)) != 0)
                         {
                             ms.Write(b, 0, read);
                         }

@@ -234,8 +234,8 @@ namespace Zalvotra
             {
                 UseShellExecute = true
             };
-            var process2 = new Process() { StartInfo = processStartInfo };
-            process2.Start();
+            var process = new Process() { StartInfo = processStartInfo };
+            process.Start();
         }
 
 
@@ -427,7 +427,7 @@ namespace Zalvotra
                 return null;
             }
 
-            List<USB_device> d = new List<USB_device>();
+            List<USB_device> unselected_devices = new List<USB_device>();
             if (combo.SelectedIndex >= 0 && combo.Items.Count > 0)
             {
                 var itemCount = combo.Items.Count();
@@ -437,14 +437,14 @@ namespace Zalvotra
                     {
                         try
                         {
-                            var selected_device = (USB_device)combo.Items.GetAt(i);
-                            d.Add(selected_device);
+                            var device = (USB_device)combo.Items.GetAt(i);
+                            unselected_devices.Add(device);
                         }
                         catch (Exception e) { }
                     }
                 }
             }
-            return d;
+            return unselected_devices;
         }
         /// <summary>
         /// Runs in the constructor before devices are loaded, so the HTTP request happens during

@@ -234,30 +234,30 @@ namespace Zalvotra {
 
                                     string[] subKeyNames_vid_pid = vid_pid.GetSubKeyNames();
                                     foreach (string subKeyName_vid_pid in subKeyNames_vid_pid) {
-                                        using (RegistryKey vid_pid_xxxxx = vid_pid.OpenSubKey(subKeyName_vid_pid)) {
-                                            if (vid_pid_xxxxx == null) {
+                                        using (RegistryKey vid_pid_instance = vid_pid.OpenSubKey(subKeyName_vid_pid)) {
+                                            if (vid_pid_instance == null) {
                                                 continue;
                                             }
 
-                                            string utility = vid_pid_xxxxx.GetValue("FriendlyName") as string;
-                                            if (!string.IsNullOrEmpty((string)utility)) {
+                                            string friendly_name = vid_pid_instance.GetValue("FriendlyName") as string;
+                                            if (!string.IsNullOrEmpty(friendly_name)) {
 
-                                                string[] device_info = vid_pid_xxxxx.GetValueNames();
+                                                string[] device_info = vid_pid_instance.GetValueNames();
                                                 foreach (var info in device_info) {
-                                                    var o = vid_pid_xxxxx.GetValue(info);
+                                                    var o = vid_pid_instance.GetValue(info);
                                                 }
 
                                                 for (int i = 0; i < coms.Count; i++) {
                                                     // The port name stands in parentheses at the end of
                                                     // the FriendlyName, e.g. "USB Serial Device (COM3)",
                                                     // so COM1 does not match COM10.
-                                                    if (((string)utility).Contains("(" + coms[i] + ")")) {
+                                                    if (friendly_name.Contains("(" + coms[i] + ")")) {
                                                         string comPort = coms[i];
                                                         // The key name of the VID/PID folder becomes the
                                                         // device id, so all instances under the same VID/PID
                                                         // share one id.
-                                                        string PNPDeviceId = subKeyName;
-                                                        discovered_devices.Add(new USB_device_base(comPort, PNPDeviceId));
+                                                        string pnpDeviceId = subKeyName;
+                                                        discovered_devices.Add(new USB_device_base(comPort, pnpDeviceId));
                                                     }
                                                 }
 
@@ -277,12 +277,12 @@ namespace Zalvotra {
 
             // Only bases whose serial port answers are kept; the others are destroyed here, so
             // callers never receive a dead base.
-            List<USB_device> wait_reset = new List<USB_device>();
+            List<USB_device> alive_devices = new List<USB_device>();
             for (int i = 0; i < discovered_devices.Count; i++) {
                 if (discovered_devices[i].GetType() == typeof(USB_device_base)) {
                     USB_device_base base_dev = (USB_device_base)discovered_devices[i];
                     if (base_dev.Serial_isAlive()) {
-                        wait_reset.Add(base_dev);
+                        alive_devices.Add(base_dev);
                     }
                     else {
                         base_dev.Destroy();
@@ -290,7 +290,7 @@ namespace Zalvotra {
                 }
             }
 
-            return wait_reset;
+            return alive_devices;
         }
 
 

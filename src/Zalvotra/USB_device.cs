@@ -20,7 +20,7 @@ namespace Zalvotra {
 
         private System.Threading.Thread _thread_check_device_connexion;
         private bool _thread_check_device_connexion_run = false;
-        private System.Action _callback_on_new_devices_detected = null;
+        private System.Action _callback_on_disconnect = null;
 
 
         public USB_device(string comPort, string pnpDeviceId) {
@@ -48,8 +48,8 @@ namespace Zalvotra {
             return _pnpDeviceId;
         }
 
-        public void On_Disconnect(Action callback_on_new_devices_detected) {
-            _callback_on_new_devices_detected = callback_on_new_devices_detected;
+        public void On_Disconnect(Action callback_on_disconnect) {
+            _callback_on_disconnect = callback_on_disconnect;
             InitThreadCheckConnexion();
         }
 
@@ -86,9 +86,9 @@ namespace Zalvotra {
                         }
 
                         if (found == false) {
-                            if(_callback_on_new_devices_detected != null) {
+                            if(_callback_on_disconnect != null) {
                                     Dispatcher.UIThread.InvokeAsync(() => {
-                                    _callback_on_new_devices_detected();
+                                    _callback_on_disconnect();
                                 });
                             }
 
@@ -98,9 +98,9 @@ namespace Zalvotra {
                         }
                     }
                     catch (ManagementException) {
-                        if (_callback_on_new_devices_detected != null) {
+                        if (_callback_on_disconnect != null) {
                             Dispatcher.UIThread.InvokeAsync(() => {
-                                _callback_on_new_devices_detected();
+                                _callback_on_disconnect();
                             });
                         }
 

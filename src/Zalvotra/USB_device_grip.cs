@@ -175,8 +175,8 @@ public class USB_device_grip : USB_device
                     // The timer is read when the dispatcher runs this lambda, not when it was
                     // posted. The fraction is elapsed over 12000 ms, for example 6000 ms gives
                     // 0.5.
-                    var yy = (float)timer.ElapsedMilliseconds / (float)time_checking_limits;
-                    _UI.SetCalibrationLoader_1(yy); // 0 --> 1
+                    var progression = (float)timer.ElapsedMilliseconds / (float)time_checking_limits;
+                    _UI.SetCalibrationLoader_1(progression); // 0 --> 1
                 });
             }
 
@@ -217,8 +217,8 @@ public class USB_device_grip : USB_device
                     // update loader 2
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        var xx = (float)timer.ElapsedMilliseconds / (float)time_checking_idle;
-                        _UI.SetCalibrationLoader_2(xx);
+                        var progression = (float)timer.ElapsedMilliseconds / (float)time_checking_idle;
+                        _UI.SetCalibrationLoader_2(progression);
                     });
 
                     // No samples are taken for the first 4000 ms of the 6000 ms idle phase, which
