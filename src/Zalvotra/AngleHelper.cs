@@ -14,7 +14,7 @@ namespace Zalvotra
 
         //position from encoder
 
-        public static float GetCLockwiseMiddleAngle4096(float angleFrom, float angleTo)
+        public static float GetClockwiseMiddleAngle4096(float angleFrom, float angleTo)
         {
             float diff = GetClockWiseAngleDiffFromTo4096(angleFrom, angleTo);
 
@@ -52,7 +52,7 @@ namespace Zalvotra
 
 
         //position from pitch
-        public static float GetCLockwiseMiddleAngle1024(float angleFrom, float angleTo)
+        public static float GetClockwiseMiddleAngle1024(float angleFrom, float angleTo)
         {
             float diff = GetClockWiseAngleDiffFromTo1024(angleFrom, angleTo);
 

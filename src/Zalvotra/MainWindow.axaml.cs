@@ -25,7 +25,7 @@ namespace Zalvotra
 
 
         /// <summary>
-        /// Set only by UpateConnectedDevices for the duration of a refresh. While true,
+        /// Set only by UpdateConnectedDevices for the duration of a refresh. While true,
         /// OnComboBox_SelectionChanged returns immediately.
         /// </summary>
         bool _lock_onComboboxChanged = false;
@@ -38,10 +38,10 @@ namespace Zalvotra
             CheckForSoftwareUpdate();
 
             _usb_collection = new USB_collection();
-            UpateConnectedDevices();
+            UpdateConnectedDevices();
             _usb_collection.On_NewDeviceDetected(() =>
             {
-                UpateConnectedDevices();
+                UpdateConnectedDevices();
             });
         }
 
@@ -49,7 +49,7 @@ namespace Zalvotra
         {
             return _instance;
         }
-        private void UpateConnectedDevices()
+        private void UpdateConnectedDevices()
         {
             if (_usb_collection == null)
             {
@@ -302,11 +302,11 @@ namespace Zalvotra
 
             // Device search was stopped when calibration started, so the list is rebuilt and the
             // new-device callback is registered again here.
-            _usb_collection.EreaseAndLoad_allAvailableDevices();
-            UpateConnectedDevices();
+            _usb_collection.EraseAndLoad_allAvailableDevices();
+            UpdateConnectedDevices();
             _usb_collection.On_NewDeviceDetected(() =>
             {
-                UpateConnectedDevices();
+                UpdateConnectedDevices();
             });
         }
 

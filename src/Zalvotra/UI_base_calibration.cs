@@ -325,7 +325,7 @@ public class UI_base_calibration {
     /// <summary>
     /// Marks the failed step and every later one in red; any other index changes nothing.
     /// </summary>
-    public void SetCalibrationLoadereErrors(int from_index)
+    public void SetCalibrationLoaderErrors(int from_index)
     {
         // step index 1 2 ou 3 ( l'index du step courant )
         // Si current step == 1 alors 123 en rouge

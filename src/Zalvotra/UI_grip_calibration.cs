@@ -181,7 +181,7 @@ public class UI_grip_calibration {
     /// Marks the failed step and every later one in red: 1 marks all three, 2 marks steps 2 and 3,
     /// 3 only step 3; any other index changes nothing.
     /// </summary>
-    public void SetCalibrationLoadereErrors(int from_index)
+    public void SetCalibrationLoaderErrors(int from_index)
     {
         // step index 1 2 ou 3 ( l'index du step courant )
         if (from_index == 1) {

@@ -31,7 +31,7 @@ namespace Zalvotra {
         /// Discovery runs before the old devices are destroyed, so the new list is built while the
         /// old instances still exist; afterwards _devices is replaced, not merged.
         /// </summary>
-        public void EreaseAndLoad_allAvailableDevices() {
+        public void EraseAndLoad_allAvailableDevices() {
             Logger.WriteLine("[DEVICE COLLLECTION] load availble device (ereaase instance)");
             List<USB_device> discovered_devices = Discover_allAvailableDevices();
 
@@ -162,7 +162,7 @@ namespace Zalvotra {
                         Logger.WriteLine_Red("[USB COLLLECTION] !! NEW DEVICE !!");
                         // This runs discovery a second time rather than reusing founded_devices,
                         // so the stored list can differ from the one just compared.
-                        EreaseAndLoad_allAvailableDevices();
+                        EraseAndLoad_allAvailableDevices();
                         func_add_listner_to_grip();
                         Dispatcher.UIThread.InvokeAsync(() => {
                             callback_on_new_devices_detected?.Invoke();

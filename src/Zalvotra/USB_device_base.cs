@@ -287,7 +287,7 @@ public class USB_device_base : USB_device
             if (counter_TrueRead < 100 || _thread_calibration_run == false)
             {
                 _thread_calibration_run = false;
-                Dispatcher.UIThread.InvokeAsync(() => ui.SetCalibrationLoadereErrors(1));
+                Dispatcher.UIThread.InvokeAsync(() => ui.SetCalibrationLoaderErrors(1));
             }
             Logger.WriteLine("BASE CALIBRATION MAXIMUMS : [" + Xmin + " , " + Xmax + "]  [" + Ymin + " , " + Ymax + "]");
 
@@ -326,7 +326,7 @@ public class USB_device_base : USB_device
                 if (angleX_idle.Count < 1 || angleY_idle.Count < 1 || _thread_calibration_run == false)
                 {
                     _thread_calibration_run = false;
-                    Dispatcher.UIThread.InvokeAsync(() => ui.SetCalibrationLoadereErrors(2));
+                    Dispatcher.UIThread.InvokeAsync(() => ui.SetCalibrationLoaderErrors(2));
                 }
             }
 
@@ -336,8 +336,8 @@ public class USB_device_base : USB_device
                 int centerX = angleX_idle.GroupBy(i => i).OrderByDescending(group => group.Count()).First().Key;
                 int centerY = angleY_idle.GroupBy(i => i).OrderByDescending(group => group.Count()).First().Key;
 
-                float offsetX = AngleHelper.GetClockWiseAngleDiffFromTo4096(AngleHelper.GetCLockwiseMiddleAngle4096(Xmin, Xmax), centerX);
-                float offsetY = AngleHelper.GetClockWiseAngleDiffFromTo4096(AngleHelper.GetCLockwiseMiddleAngle4096(Ymin, Ymax), centerY);
+                float offsetX = AngleHelper.GetClockWiseAngleDiffFromTo4096(AngleHelper.GetClockwiseMiddleAngle4096(Xmin, Xmax), centerX);
+                float offsetY = AngleHelper.GetClockWiseAngleDiffFromTo4096(AngleHelper.GetClockwiseMiddleAngle4096(Ymin, Ymax), centerY);
 
                 Xmax = (Xmax + (int)offsetX) % 4096;
                 Xmin = (Xmin + (int)offsetX) % 4096;

@@ -186,7 +186,7 @@ public class USB_device_grip : USB_device
                 _thread_calibration_run = false;
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    _UI.SetCalibrationLoadereErrors(1);
+                    _UI.SetCalibrationLoaderErrors(1);
                 });
             }
 
@@ -254,7 +254,7 @@ public class USB_device_grip : USB_device
                     _thread_calibration_run = false;
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        _UI.SetCalibrationLoadereErrors(2);
+                        _UI.SetCalibrationLoaderErrors(2);
                     });
                 }
 
@@ -278,7 +278,7 @@ public class USB_device_grip : USB_device
                         _thread_calibration_run = false;
                         Dispatcher.UIThread.InvokeAsync(() =>
                         {
-                            _UI.SetCalibrationLoadereErrors(2);
+                            _UI.SetCalibrationLoaderErrors(2);
                         });
                     }
 
@@ -293,8 +293,8 @@ public class USB_device_grip : USB_device
                         var centerY_aAppliquer = mesureFrequenceY[0].Key;
 
                         // find centre with gap from start/end 90°
-                        float clockWiseMiddleAngle_X_courrant = AngleHelper.GetCLockwiseMiddleAngle1024(Xmin, Xmax);
-                        float clockWiseMiddleAngle_Y_courrant = AngleHelper.GetCLockwiseMiddleAngle1024(Ymin, Ymax);
+                        float clockWiseMiddleAngle_X_courrant = AngleHelper.GetClockwiseMiddleAngle1024(Xmin, Xmax);
+                        float clockWiseMiddleAngle_Y_courrant = AngleHelper.GetClockwiseMiddleAngle1024(Ymin, Ymax);
 
                         // find offset x,y
                         float offsetX = AngleHelper.GetClockWiseAngleDiffFromTo1024(clockWiseMiddleAngle_X_courrant, centerX_aAppliquer);

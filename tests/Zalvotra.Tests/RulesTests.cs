@@ -9,7 +9,7 @@ public class RulesTests
     {
         // encoder, 0..4095
         Assert.Equal(196, AngleHelper.GetClockWiseAngleDiffFromTo4096(4000, 100));
-        Assert.Equal(2, AngleHelper.GetCLockwiseMiddleAngle4096(4000, 100));
+        Assert.Equal(2, AngleHelper.GetClockwiseMiddleAngle4096(4000, 100));
         Assert.Equal(4095, AngleHelper.NormalizeAngle4096(-1));
         // grip, wrapping at 1023
         Assert.Equal(33, AngleHelper.GetClockWiseAngleDiffFromTo1024(1000, 10));
