@@ -63,8 +63,8 @@ public class HttpHelper
         {
             // Gives a ratio from 0 to 1. For example, 512 of 2048 bytes reports 0.25. Without a
             // content length (total -1) no ratio is reported.
-            float progression = float.Parse(e.BytesReceived.ToString());
-            float total = float.Parse(e.TotalBytesToReceive.ToString());
+            float progression = e.BytesReceived;
+            float total = e.TotalBytesToReceive;
 
             if (total > 0)
             {
@@ -158,18 +158,15 @@ public class HttpHelper
                 {
                     names.Add(entry.FullName);
 
-                    using (BinaryReader r = new BinaryReader(entry_stream))
+                    MemoryStream ms = new MemoryStream();
+                    byte[] b = new byte[4096];
+                    int read;
+                    while ((read = entry_stream.Read(b, 0, b.Length)) != 0)
                     {
-                        MemoryStream ms = new MemoryStream();
-                        byte[] b = new byte[4096];
-                        int read;
-                        while ((read = entry_stream.Read(b, 0, b.Length)) != 0)
-                        {
-                            ms.Write(b, 0, read);
-                        }
-
-                        data.Add(ms.ToArray());
+                        ms.Write(b, 0, read);
                     }
+
+                    data.Add(ms.ToArray());
                 }
                 
             }

@@ -71,7 +71,7 @@ namespace Zalvotra
 
             // A grip is only queried through the selected base, so without a base the grip icon is
             // forced off.
-            bool found_base = bases != null && bases.Count() > 0 ? true : false;
+            bool found_base = bases != null && bases.Count() > 0;
             SetUsbImageON("base", found_base);
 
             if (found_base)
@@ -91,7 +91,7 @@ namespace Zalvotra
                 SetUsbImageON("grip", false);
             }
 
-            bool found_throttle = throttles != null && throttles.Count() > 0 ? true : false;
+            bool found_throttle = throttles != null && throttles.Count() > 0;
             SetUsbImageON("throttle", found_throttle);
 
             Logger.WriteLine("[MAIN WINDOWS] update connected device done (display only)", false);
@@ -100,7 +100,7 @@ namespace Zalvotra
 
         public void OnClick_configurer(object sender, RoutedEventArgs args)
         {
-            var button_name = ((StyledElement)(sender as Button)).Name;
+            var button_name = (sender as Button).Name;
             goToConfigurer(button_name);
         }
 
@@ -252,7 +252,7 @@ namespace Zalvotra
             Logger.WriteLine("[MAIN WINDOWS] OnComboBox_SelectionChanged", false);
 
             var bases = _usb_collection.Get_bases();
-            bool found_base = bases != null && bases.Count() > 0 ? true : false;
+            bool found_base = bases != null && bases.Count() > 0;
 
             SetUsbImageON("base", found_base);
 
@@ -395,7 +395,7 @@ namespace Zalvotra
         {
             ComboBox combo = this.FindControl<ComboBox>(combobox_name);
 
-            if (combo == null || combo == null)
+            if (combo == null)
             {
                 return null;
             }
@@ -422,7 +422,7 @@ namespace Zalvotra
         {
             ComboBox combo = this.FindControl<ComboBox>(combobox_name);
 
-            if (combo == null || combo == null)
+            if (combo == null)
             {
                 return null;
             }
@@ -457,7 +457,7 @@ namespace Zalvotra
 
             // The comma replacement shows the version with a dot even if it was written with a
             // locale comma.
-            this.FindControl<TextBlock>("txt_software_version").Text = "Version : " + _SOFTWARE_VERSION.ToString().Replace(",", ".");
+            this.FindControl<TextBlock>("txt_software_version").Text = "Version : " + _SOFTWARE_VERSION.Replace(",", ".");
 
             string software_base_url = ApiUrl() + "/software/win-x64/";
             string json_url = software_base_url + "version.json";

@@ -195,9 +195,7 @@ namespace Zalvotra
                     // needs.
                     _serialPort.Write(cmd);
 
-                    string str_respond = ReadResponse();
-
-                    return str_respond;
+                    return ReadResponse();
 
                 }
                 catch (Exception e)
@@ -223,8 +221,7 @@ namespace Zalvotra
                     // The timeout applies to each chunk, not to the whole reply.
                     if (_receiveNow.WaitOne(this.TIMEOUT_MS, false))
                     {
-                        string t = _serialPort.ReadExisting();
-                        buffer += t;
+                        buffer += _serialPort.ReadExisting();
 
                     }
                     else
@@ -294,15 +291,7 @@ namespace Zalvotra
             }
 
             // A non-numeric value returns false with value left at 0.
-            bool resTryParse = int.TryParse(str_val, out value);
-            if (resTryParse)
-            {
-                return true;
-            }
-            else
-            {
-                return false;
-            }
+            return int.TryParse(str_val, out value);
 
 
         }

@@ -136,7 +136,7 @@ namespace Zalvotra {
                     USB_device[] bases = Get_bases();
                     for (int i = 0; i < bases.Length; i++) {
                         Logger.WriteLine("[USB COLLLECTION] Add listenner grip on base");
-                        (((USB_device_base)_devices[i])).On_GripConnexionDetected(() => {
+                        ((USB_device_base)_devices[i]).On_GripConnexionDetected(() => {
                             // Listener and change callbacks run on the Avalonia UI thread so the
                             // UI can be updated from them; InvokeAsync does not wait for them.
                             Dispatcher.UIThread.InvokeAsync(() => {
@@ -241,11 +241,6 @@ namespace Zalvotra {
 
                                             string friendly_name = vid_pid_instance.GetValue("FriendlyName") as string;
                                             if (!string.IsNullOrEmpty(friendly_name)) {
-
-                                                string[] device_info = vid_pid_instance.GetValueNames();
-                                                foreach (var info in device_info) {
-                                                    var o = vid_pid_instance.GetValue(info);
-                                                }
 
                                                 for (int i = 0; i < coms.Count; i++) {
                                                     // The port name stands in parentheses at the end of

@@ -280,7 +280,7 @@ public class USB_device_base : USB_device
 
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    ui.SetCalibrationLoader_1((float)timer.ElapsedMilliseconds / (float)time_checking_limits);
+                    ui.SetCalibrationLoader_1((float)timer.ElapsedMilliseconds / time_checking_limits);
                 });
             }
 
@@ -303,7 +303,7 @@ public class USB_device_base : USB_device
                 {
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        ui.SetCalibrationLoader_2((float)timer.ElapsedMilliseconds / (float)time_checking_idle);
+                        ui.SetCalibrationLoader_2((float)timer.ElapsedMilliseconds / time_checking_idle);
                     });
 
                     if (timer.ElapsedMilliseconds > 4000)

@@ -175,7 +175,7 @@ public class USB_device_grip : USB_device
                     // The timer is read when the dispatcher runs this lambda, not when it was
                     // posted. The fraction is elapsed over 12000 ms, for example 6000 ms gives
                     // 0.5.
-                    var progression = (float)timer.ElapsedMilliseconds / (float)time_checking_limits;
+                    var progression = (float)timer.ElapsedMilliseconds / time_checking_limits;
                     _UI.SetCalibrationLoader_1(progression); // 0 --> 1
                 });
             }
@@ -217,7 +217,7 @@ public class USB_device_grip : USB_device
                     // update loader 2
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
-                        var progression = (float)timer.ElapsedMilliseconds / (float)time_checking_idle;
+                        var progression = (float)timer.ElapsedMilliseconds / time_checking_idle;
                         _UI.SetCalibrationLoader_2(progression);
                     });
 
